@@ -1,0 +1,136 @@
+using System;
+using System.Diagnostics;
+using System.Net.Sockets;
+
+namespace TCPClientDLL
+{
+    public class ConnectionMade
+    {
+        public delegate void delMessageRecieved(string _message);
+        public static delMessageRecieved evMessageRecieved;
+
+        public delegate void delMessageSent(string _message);
+        public static delMessageSent evMessageSent;
+
+        /// <summary>
+        /// Receives are read into this one static buffer of about 10 MB, and every new receive
+        /// allocates a fresh buffer of the same size.
+        /// </summary>
+        private static byte[] _byteData = new byte[9999999];
+
+        public static byte[] byteData
+        {
+            get { return _byteData; }
+
+            set { _byteData = value; }
+        }
+
+        // start receiving data from the server
+        public static void Init()
+        {
+            byteData = new byte[9999999];
+            Trace.WriteLine("Init: " + DateTime.Now.ToString());
+
+            SocketError error;
+            Globals.clientSocket.BeginReceive(byteData, 0, byteData.Length, SocketFlags.None, out error, new AsyncCallback(OnReceive), null);
+
+            // Only the synchronous error is checked here; failures that arrive later are reported
+            // from OnReceive.
+            if (error.ToString() != "Success")
+            {
+                evMessageRecieved("SERVERNOTFOUND");
+            }
+        }
+
+        // receive any tcp socket data
+        private static void OnReceive(IAsyncResult ar)
+        {
+            try
+            {
+                // The byte count is ignored, so a message split over several reads or joined with
+                // another is not reassembled.
+                Globals.clientSocket.EndReceive(ar);
+
+                // Parsing always starts at offset 0 of the buffer, so only one message per receive
+                // is read.
+                Data msgReceived = new Data(byteData);
+                Trace.WriteLine("OnReceive1: " + DateTime.Now.ToString());
+
+                // Accordingly process the message received
+                switch (msgReceived.cmdCommand)
+                {
+                    // Login and Logout pass on the user name, Message and List pass on the text;
+                    // Ping, Connected and Null raise nothing.
+                    case Command.Login:
+                    case Command.Logout:
+                        evMessageRecieved(msgReceived.strName);
+                        break;
+
+                    case Command.Message:
+                    case Command.List:
+                        evMessageRecieved(msgReceived.strMessage);
+                        break;
+                }
+
+                byteData = new byte[9999999];
+                Trace.WriteLine("OnReceive2: " + DateTime.Now.ToString());
+                Globals.clientSocket.BeginReceive(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(OnReceive), null);
+            }
+            catch (ObjectDisposedException)
+            { }
+            catch (Exception ex)
+            {
+                evMessageRecieved("ERR|" + ex.Message);
+            }
+        }
+
+        // send a generic message to the server
+        public static void SendMessage(string _message, Command _cmd)
+        {
+            try
+            {
+                // A send before the first Connect is dropped without notice.
+                if (Globals.clientSocket == null)
+                    return;
+
+                Data msgToSend = new Data();
+                msgToSend.strName = Globals.Username;
+                msgToSend.strMessage = _message;
+                msgToSend.cmdCommand = _cmd;
+
+                byte[] byteData = msgToSend.ToByte();
+
+                Globals.clientSocket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(OnSend), null);
+            }
+            catch (Exception ex)
+            {
+                evMessageRecieved("ERR|" + ex.Message);
+            }
+        }
+
+        // on send back up method
+        public static void OnSend(IAsyncResult ar)
+        {
+            try
+            {
+                Globals.clientSocket.EndSend(ar);
+            }
+            catch (ObjectDisposedException)
+            { }
+            catch (Exception ex)
+            {
+                evMessageRecieved("ERR|" + ex.Message);
+            }
+        }
+
+        // stop client
+        public static void Close()
+        {
+            // Waits before closing so outstanding callbacks can report; the state goes to
+            // Disconnected only after the socket is closed.
+            Globals._cn.Stop();
+            Globals.clientSocket.Close();
+            Globals._cn.MessageState = Connection.enMessageState.Disconnected;
+        }
+    }
+}
