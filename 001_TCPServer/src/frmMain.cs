@@ -408,7 +408,7 @@ namespace TCP_Server
                     case "spCancelSaleItemAfterSale":
                         str = "spCancelSaleItemAfterSale|";
                         DAL.spCancelSaleItemAfterSale(Convert.ToInt64(msg[1]));
-                        _tcp.SendMessage(msg[1], _sc);
+                        _tcp.SendMessage(str + msg[1], _sc);
                         break;
 
                     case "spAddSale":
