@@ -47,9 +47,14 @@ namespace TCPClientDLL
         {
             try
             {
-                // The byte count is ignored, so a message split over several reads or joined with
-                // another is not reassembled.
-                Globals.clientSocket.EndReceive(ar);
+                // A message split over several reads or joined with another is not reassembled. A
+                // read of zero bytes means the server closed the connection: receiving stops and the
+                // ping timer reconnects.
+                if (Globals.clientSocket.EndReceive(ar) == 0)
+                {
+                    Globals._cn.MessageState = Connection.enMessageState.Reconnecting;
+                    return;
+                }
 
                 // Parsing always starts at offset 0 of the buffer, so only one message per receive
                 // is read.
