@@ -27,7 +27,8 @@ namespace SqlExpress
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            new Thread(() => Browser(port)) { IsBackground = true }.Start();
+            UdpClient browser = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
+            new Thread(() => Browser(browser, port)) { IsBackground = true }.Start();
             Console.WriteLine("SQLEXPRESS stand-in: tcp " + port + ", data in " + storage.Folder);
 
             while (true)
@@ -69,9 +70,8 @@ namespace SqlExpress
         /// <summary>
         /// SSRP: every request is answered with the SQLEXPRESS instance and its tcp port.
         /// </summary>
-        static void Browser(int port)
+        static void Browser(UdpClient udp, int port)
         {
-            UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
             byte[] body = Encoding.ASCII.GetBytes("ServerName;" + Environment.MachineName +
                 ";InstanceName;SQLEXPRESS;IsClustered;No;Version;9.00.1399.06;tcp;" + port + ";;");
             List<byte> reply = new List<byte> { 0x05 };
