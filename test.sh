@@ -17,4 +17,4 @@ until grep -q "SQLEXPRESS stand-in" "$work/instance.log"; do
 done
 cd tests/Backend.Tests/bin/Debug/net48
 # a window manager, so that minimising works as on a desktop
-xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & exec mono xunit.console.exe Backend.Tests.exe -noappdomain -parallel none "$@"' sh "$@"
+xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & sleep 1; exec mono xunit.console.exe Backend.Tests.exe -noappdomain -parallel none "$@"' sh "$@"
