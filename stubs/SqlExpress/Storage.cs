@@ -78,8 +78,8 @@ namespace SqlExpress
     {
         static readonly RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
         static readonly Regex CreateProcedure = new Regex(@"^\s*CREATE\s+PROC(?:EDURE)?\s+\[?(?<name>\w+)\]?(?<params>.*?)\bAS\b(?<body>.*)$", Options);
-        static readonly Regex Backup = new Regex(@"^\s*BACKUP\s+DATABASE\s+\[?(?<db>\w+)\]?\s+TO\s+DISK\s*=\s*(?<path>@\w+|N?'(?:[^']|'')*')", Options);
-        static readonly Regex Restore = new Regex(@"^\s*RESTORE\s+DATABASE\s+\[?(?<db>\w+)\]?\s+FROM\s+DISK\s*=\s*(?<path>@\w+|N?'(?:[^']|'')*')", Options);
+        static readonly Regex Backup = new Regex(@"^\s*BACKUP\s+DATABASE\s+\[?(?<db>\w+)\]?\s+TO\s+DISK\s*=\s*(?<path>@\w+)", Options);
+        static readonly Regex Restore = new Regex(@"^\s*RESTORE\s+DATABASE\s+\[?(?<db>\w+)\]?\s+FROM\s+DISK\s*=\s*(?<path>@\w+)", Options);
         static readonly Regex SysDatabases = new Regex(@"\b(?:master\.\.sysdatabases|master\.sys\.databases|sys\.databases|sysdatabases)\b", Options);
         static readonly Regex Go = new Regex(@"^\s*GO\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
@@ -112,13 +112,13 @@ namespace SqlExpress
             m = Backup.Match(sql);
             if (m.Success)
             {
-                storage.Backup(m.Groups["db"].Value, PathOf(m, parameters));
+                storage.Backup(m.Groups["db"].Value, (string)parameters[m.Groups["path"].Value]);
                 return new List<Result>();
             }
             m = Restore.Match(sql);
             if (m.Success)
             {
-                storage.Restore(m.Groups["db"].Value, PathOf(m, parameters));
+                storage.Restore(m.Groups["db"].Value, (string)parameters[m.Groups["path"].Value]);
                 return new List<Result>();
             }
 
@@ -154,14 +154,6 @@ namespace SqlExpress
                 bound[p.Value] = value;
             }
             return Run(m.Groups["body"].Value, bound);
-        }
-
-        static string PathOf(Match m, Dictionary<string, object> parameters)
-        {
-            string path = m.Groups["path"].Value;
-            if (path.StartsWith("@"))
-                return (string)parameters[path];
-            return path.Substring(path.IndexOf('\'') + 1).TrimEnd('\'').Replace("''", "'");
         }
 
         static Dictionary<string, object> Pairs(params object[] pairs)

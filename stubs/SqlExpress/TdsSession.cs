@@ -266,9 +266,8 @@ namespace SqlExpress
                     value = length == 2 ? BitConverter.ToInt16(d, i) : length == 4 ? BitConverter.ToInt32(d, i) : BitConverter.ToInt64(d, i);
                 i += length;
             }
-            else if (type == 0xE7 || type == 0xEF || type == 0xA7 || type == 0xAF)   // NVARCHAR, NCHAR, VARCHAR, CHAR
+            else if (type == 0xE7 || type == 0xEF)   // NVARCHAR, NCHAR
             {
-                Encoding encoding = type == 0xE7 || type == 0xEF ? Encoding.Unicode : Encoding.GetEncoding(28591);
                 ushort max = BitConverter.ToUInt16(d, i);
                 i += 2 + 5;   // max length, collation
                 if (max == 0xFFFF)   // PLP chunks
@@ -281,7 +280,7 @@ namespace SqlExpress
                         for (int chunk; (chunk = BitConverter.ToInt32(d, i)) != 0; i += chunk)
                             text.Write(d, i += 4, chunk);
                         i += 4;
-                        value = encoding.GetString(text.ToArray());
+                        value = Encoding.Unicode.GetString(text.ToArray());
                     }
                 }
                 else
@@ -290,7 +289,7 @@ namespace SqlExpress
                     i += 2;
                     if (length != 0xFFFF)
                     {
-                        value = encoding.GetString(d, i, length);
+                        value = Encoding.Unicode.GetString(d, i, length);
                         i += length;
                     }
                 }
