@@ -24,7 +24,6 @@ namespace Backend.Tests
         public int Port;
         public readonly BlockingCollection<string> Replies = new BlockingCollection<string>();
         public readonly BlockingCollection<string> Errors = new BlockingCollection<string>();
-        public readonly BlockingCollection<Connection.enMessageState> States = new BlockingCollection<Connection.enMessageState>();
 
         public ServerFixture()
         {
@@ -34,7 +33,7 @@ namespace Backend.Tests
                 Form = new frmMain();
                 Form.Shown += (s, e) => shown.Set();
                 // the library's ping timer is created here, so it ticks in this message loop
-                Connection.evConnectionStatus += state => States.Add(state);
+                Connection.evConnectionStatus += state => { };
                 Connection.evErrorReport = message => Errors.Add(message);
                 Globals._cn.evConnected = () => { };
                 ConnectionMade.evMessageRecieved = message =>
