@@ -474,9 +474,9 @@ namespace TCPServerDLL
                     catch (Exception EX)
                     {
                         // The remote device reset the connection, so the socket is closed and the
-                        // thread exits. The IP is taken from the last decoded message when there
-                        // is one.
-                        if (EX.ToString().Contains("An existing connection was forcibly closed by the remote host"))
+                        // thread exits. The error code is checked, since the text differs by
+                        // platform. The IP is taken from the last decoded message when there is one.
+                        if (EX is SocketException && ((SocketException)EX).SocketErrorCode == SocketError.ConnectionReset)
                         {
 
                             try { m_client.Close(); }
