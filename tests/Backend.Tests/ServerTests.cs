@@ -51,7 +51,8 @@ namespace Backend.Tests
                 .Cast<ToolStripItem>().Where(i => !(i is ToolStripSeparator)).Select(i => i.Text).ToArray()));
 
             server.OnUi(() => server.Form.WindowState = FormWindowState.Minimized);
-            ServerFixture.WaitUntil(() => !server.OnUi(() => server.Form.Visible), "the window to hide", 10);
+            // hidden, and restored by the Resize handler, as before a user can click Open
+            ServerFixture.WaitUntil(() => server.OnUi(() => !server.Form.Visible && server.Form.WindowState == FormWindowState.Normal), "the window to hide", 10);
             server.Click("mnuOpen_Click");
             ServerFixture.WaitUntil(() => server.OnUi(() => server.Form.Visible && server.Form.WindowState == FormWindowState.Normal), "the window to show", 10);
         }
@@ -159,6 +160,15 @@ namespace Backend.Tests
             string[] log = server.Log();
             Assert.Contains(log, l => l.EndsWith("|INFO|Logged On"));
             Assert.Contains(log, l => l.EndsWith("|INFO|Disconnected"));
+
+            // a till that resets its connection is logged as closed
+            using (Socket till = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                till.Connect(server.Ip, server.Port);
+                Assert.Equal("Connection Made", Exchange(till, CommsInterface.Command.Connected));
+                till.LingerState = new LingerOption(true, 0);
+            }
+            ServerFixture.WaitUntil(() => server.Log().Any(l => l.EndsWith("|INFO|Connection Closed")), "Connection Closed in the log");
         }
 
         // M1
