@@ -32,7 +32,7 @@ namespace TCPClientDLL
             Trace.WriteLine("Init: " + DateTime.Now.ToString());
 
             SocketError error;
-            Globals.clientSocket.BeginReceive(byteData, 0, byteData.Length, SocketFlags.None, out error, new AsyncCallback(OnReceive), null);
+            Globals.clientSocket.BeginReceive(byteData, 0, byteData.Length, SocketFlags.None, out error, new AsyncCallback(OnReceive), Globals.clientSocket);
 
             // Only the synchronous error is checked here; failures that arrive later are reported
             // from OnReceive.
@@ -49,10 +49,13 @@ namespace TCPClientDLL
             {
                 // A message split over several reads or joined with another is not reassembled. A
                 // read of zero bytes means the server closed the connection: receiving stops and the
-                // ping timer reconnects.
-                if (Globals.clientSocket.EndReceive(ar) == 0)
+                // ping timer reconnects. Each receive ends on the socket it was begun on, which a
+                // later Connect may have replaced.
+                Socket socket = (Socket)ar.AsyncState;
+                if (socket.EndReceive(ar) == 0)
                 {
-                    Globals._cn.MessageState = Connection.enMessageState.Reconnecting;
+                    if (socket == Globals.clientSocket)
+                        Globals._cn.MessageState = Connection.enMessageState.Reconnecting;
                     return;
                 }
 
@@ -79,7 +82,7 @@ namespace TCPClientDLL
 
                 byteData = new byte[9999999];
                 Trace.WriteLine("OnReceive2: " + DateTime.Now.ToString());
-                Globals.clientSocket.BeginReceive(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(OnReceive), null);
+                socket.BeginReceive(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(OnReceive), socket);
             }
             catch (ObjectDisposedException)
             { }
