@@ -16,5 +16,7 @@ until grep -q "SQLEXPRESS stand-in" "$work/instance.log"; do
     sleep 0.2
 done
 cd tests/Backend.Tests/bin/Debug/net48
-# a window manager, so that minimising works as on a desktop
-xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & sleep 1; exec mono xunit.console.exe Backend.Tests.exe -noappdomain -parallel none "$@"' sh "$@"
+# a window manager, so that minimising works as on a desktop; Mono may end the runner untidily
+# after it has written the results, so they decide
+xvfb-run -a sh -c 'openbox >/dev/null 2>&1 & sleep 1; exec mono xunit.console.exe Backend.Tests.exe -noappdomain -parallel none "$@"' sh -xml "$work/results.xml" "$@" || true
+[ -s "$work/results.xml" ] && ! grep -q -E ' (failed|errors)="[1-9]' "$work/results.xml"

@@ -24,11 +24,12 @@ namespace Backend.Tests
         public int Port;
         public readonly BlockingCollection<string> Replies = new BlockingCollection<string>();
         public readonly BlockingCollection<string> Errors = new BlockingCollection<string>();
+        readonly Thread ui;
 
         public ServerFixture()
         {
             ManualResetEvent shown = new ManualResetEvent(false);
-            Thread ui = new Thread(() =>
+            ui = new Thread(() =>
             {
                 Form = new frmMain();
                 Form.Shown += (s, e) => shown.Set();
@@ -50,10 +51,13 @@ namespace Backend.Tests
             Assert.True(shown.WaitOne(30000), "the control panel did not show");
         }
 
-        // the listener's threads would keep the process alive
+        // the listener's threads would keep the process alive; the message loop ends without
+        // closing the control panel, since closing it ends the process as Exit Application does
         public void Dispose()
         {
             StopService();
+            OnUi(() => Application.ExitThread());
+            ui.Join(10000);
         }
 
         public T OnUi<T>(Func<T> f)
