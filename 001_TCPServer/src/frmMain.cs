@@ -648,9 +648,6 @@ namespace TCP_Server
             if (FormWindowState.Minimized == this.WindowState)
             {
                 Hide();
-                // Restored while hidden: under Mono, showing a form that is still minimised raises
-                // Resize again, which would hide it at once when Open shows it.
-                WindowState = FormWindowState.Normal;
             }
         }
 

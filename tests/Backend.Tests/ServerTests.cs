@@ -51,10 +51,18 @@ namespace Backend.Tests
                 .Cast<ToolStripItem>().Where(i => !(i is ToolStripSeparator)).Select(i => i.Text).ToArray()));
 
             server.OnUi(() => server.Form.WindowState = FormWindowState.Minimized);
-            // hidden, and restored by the Resize handler, as before a user can click Open
-            ServerFixture.WaitUntil(() => server.OnUi(() => !server.Form.Visible && server.Form.WindowState == FormWindowState.Normal), "the window to hide", 10);
+            ServerFixture.WaitUntil(() => !server.OnUi(() => OnScreen(server.Form)), "the window to hide", 10);
             server.Click("mnuOpen_Click");
-            ServerFixture.WaitUntil(() => server.OnUi(() => server.Form.Visible && server.Form.WindowState == FormWindowState.Normal), "the window to show", 10);
+            ServerFixture.WaitUntil(() => server.OnUi(() => OnScreen(server.Form) && server.Form.WindowState == FormWindowState.Normal), "the window to show", 10);
+        }
+
+        // whether Mono's X11 driver has the form's window mapped, which is what the user sees; the
+        // Visible property can differ under Mono
+        static bool OnScreen(Form form)
+        {
+            Type hwnd = typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd");
+            object window = hwnd.GetMethod("ObjectFromHandle").Invoke(null, new object[] { form.Handle });
+            return (bool)hwnd.GetProperty("Mapped").GetValue(window);
         }
 
         // S2
