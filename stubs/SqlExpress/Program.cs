@@ -64,6 +64,9 @@ namespace SqlExpress
                 key.SetValue(instance, "MSSQL.1");
             }
             Console.WriteLine("Setup: instance " + instance + " installed");
+            // Mono saves the registry from a timer; a process that ends while the timer's thread
+            // is still busy can die at shutdown and exit 1, so that thread gets time to settle.
+            Thread.Sleep(1000);
             return 0;
         }
 
