@@ -177,7 +177,10 @@ namespace TCPServerDLL
         {
             try
             {
-                ConnectionLost();
+                // The accept thread adds to the tables under this lock, so none is added while
+                // they are enumerated.
+                lock (globals.socketHolder)
+                    ConnectionLost();
 
                 if (tcpLsn != null)
                 {
@@ -233,15 +236,16 @@ namespace TCPServerDLL
                         Interlocked.Increment(ref globals.connectId);
                     }
 
-                    // ReadSocket finds its socket by reading globals.connectId when it starts, so
-                    // the socket must be stored under that id before th.Start().
+                    // ReadSocket is started with the id and finds its socket under it, so the socket
+                    // must be stored under that id before th.Start(). A reused id replaces the
+                    // finished thread of the connection that held it before.
                     Thread th = new Thread(globals._comms.ReadSocket);
-                    lock (this)
+                    lock (globals.socketHolder)
                     {
                         globals.socketHolder.Add(globals.connectId, client);
-                        threadHolder.Add(globals.connectId, th);
+                        threadHolder[globals.connectId] = th;
                     }
-                    th.Start();
+                    th.Start(globals.connectId);
                 }
             }
             catch (SocketException ex)
@@ -286,8 +290,12 @@ namespace TCPServerDLL
 
                 IPHostEntry host;
                 host = Dns.GetHostEntry(server);
+                // Takes the first IPv4 address, in dotted form; with none, the result is null.
                 foreach (IPAddress address in host.AddressList)
                 {
+                    if (address.AddressFamily != AddressFamily.InterNetwork)
+                        continue;
+
                     ipAddresses = address.GetAddressBytes();
 
                     for (int i = 0; i < 4; i++)
@@ -297,6 +305,7 @@ namespace TCPServerDLL
                         else
                             zIP = zIP + "." + ipAddresses[i].ToString();
                     }
+                    break;
                 }
 
                 return zIP;
@@ -344,6 +353,21 @@ namespace TCPServerDLL
                     this.strMessage = Encoding.UTF8.GetString(data, 16 + IP_Len + nameLen, msgLen);
                 else
                     this.strMessage = null;
+            }
+
+            /// <summary>
+            /// The length of the whole frame that data starts with, or 0 while part of it is still
+            /// to come. A length field below zero counts as zero; the byte[] constructor rejects it.
+            /// </summary>
+            public static int FrameLength(List<byte> data)
+            {
+                if (data.Count < 16)
+                    return 0;
+
+                byte[] header = data.GetRange(0, 16).ToArray();
+                long length = 16L + Math.Max(0, BitConverter.ToInt32(header, 4)) +
+                    Math.Max(0, BitConverter.ToInt32(header, 8)) + Math.Max(0, BitConverter.ToInt32(header, 12));
+                return length <= data.Count ? (int)length : 0;
             }
 
             /// <summary>
@@ -410,14 +434,17 @@ namespace TCPServerDLL
 
 
         /// <summary>
-        /// Runs on its own thread for each accepted client and loops until the client disconnects
-        /// or the thread is aborted.
+        /// Runs on its own thread for each accepted client, started with the client's connection
+        /// id, and loops until the client disconnects or the thread is aborted.
         /// </summary>
-        public void ReadSocket()
+        public void ReadSocket(object connectId)
         {
-            int connectionId = TCPServer.globals.connectId;
+            int connectionId = (int)connectId;
             Socket m_client = (Socket)TCPServer.globals.socketHolder[connectionId];
             Data msgReceived = null;
+            // Bytes read and not yet parsed: a frame may arrive over several reads, or several
+            // frames in one read.
+            List<byte> received = new List<byte>();
             while (true)
             {
                 if (m_client.Connected)
@@ -425,17 +452,24 @@ namespace TCPServerDLL
                     byte[] buffer = new byte[1024];
                     try
                     {
-                        int bytesRead = m_client.Receive(buffer, buffer.Length, SocketFlags.None);
-
-                        // The frame is parsed before bytesRead is checked. A zero-byte read leaves
-                        // the buffer all zero, which decodes as Command.Null with empty fields, so
-                        // the bytesRead test below still ends the loop.
-                        msgReceived = new Data(buffer);
+                        // Reads until a whole frame is held; the bytes after it wait for the next
+                        // pass.
+                        int bytesRead = 1;
+                        while (Data.FrameLength(received) == 0 && bytesRead > 0)
+                        {
+                            bytesRead = m_client.Receive(buffer, buffer.Length, SocketFlags.None);
+                            received.AddRange(new ArraySegment<byte>(buffer, 0, bytesRead));
+                        }
 
                         // Receive returns 0 when the remote side has closed the connection, which
                         // ends this reader thread.
                         if (bytesRead > 0)
                         {
+                            int length = Data.FrameLength(received);
+                            byte[] frame = received.GetRange(0, length).ToArray();
+                            received.RemoveRange(0, length);
+                            msgReceived = new Data(frame);
+
                             switch (msgReceived.cmdCommand)
                             {
                                 case Command.Ping:
@@ -469,18 +503,27 @@ namespace TCPServerDLL
                             }
                         }
                         else
+                        {
+                            // The socket is closed and dropped from the table.
+                            m_client.Close();
+                            lock (TCPServer.globals.socketHolder)
+                                TCPServer.globals.socketHolder.Remove(connectionId);
                             break;
+                        }
                     }
                     catch (Exception EX)
                     {
-                        // The remote device reset the connection, so the socket is closed and the
-                        // thread exits. The error code is checked, since the text differs by
-                        // platform. The IP is taken from the last decoded message when there is one.
+                        // The remote device reset the connection, so the socket is closed and
+                        // dropped from the table, and the thread exits. The error code is checked,
+                        // since the text differs by platform. The IP is taken from the last decoded
+                        // message when there is one.
                         if (EX is SocketException && ((SocketException)EX).SocketErrorCode == SocketError.ConnectionReset)
                         {
 
                             try { m_client.Close(); }
                             catch { }
+                            lock (TCPServer.globals.socketHolder)
+                                TCPServer.globals.socketHolder.Remove(connectionId);
 
                             if (msgReceived != null)
                             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -135,14 +136,17 @@ namespace Backend.Tests
             }
         }
 
-        // sends a packet built by the server's own Data class, when a command is given, and reads one
+        // a packet built by the server's own Data class
+        static byte[] Packet(CommsInterface.Command command, string text)
+        {
+            return new CommsInterface.Data { cmdCommand = command, strName = "till", strMessage = text }.ToByte();
+        }
+
+        // sends a packet, when a command is given, and reads one
         static string Exchange(Socket socket, CommsInterface.Command? command)
         {
             if (command != null)
-            {
-                CommsInterface.Data data = new CommsInterface.Data { cmdCommand = command.Value, strName = "till", strMessage = "hi" };
-                socket.Send(data.ToByte());
-            }
+                socket.Send(Packet(command.Value, "hi"));
             byte[] buffer = new byte[1024];
             socket.ReceiveTimeout = 15000;
             socket.Receive(buffer);
@@ -177,6 +181,40 @@ namespace Backend.Tests
                 till.LingerState = new LingerOption(true, 0);
             }
             ServerFixture.WaitUntil(() => server.Log().Any(l => l.EndsWith("|INFO|Connection Closed")), "Connection Closed in the log");
+
+            // packets joined in one write, and one longer than a read split over two writes, are
+            // each answered; a till that ends its connection has it closed by the server too
+            using (Socket till = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                till.Connect(server.Ip, server.Port);
+                till.Send(Packet(CommsInterface.Command.Connected, "hi").Concat(Packet(CommsInterface.Command.Message, "spGetLookUps")).ToArray());
+                byte[] longer = Packet(CommsInterface.Command.Message, "spAddAutoComplete|" + new string('x', 1500));
+                till.Send(longer.Take(10).ToArray());
+                Thread.Sleep(300);
+                till.Send(longer.Skip(10).ToArray());
+
+                List<byte> held = new List<byte>();
+                List<string> replies = new List<string>();
+                byte[] buffer = new byte[4096];
+                till.ReceiveTimeout = 15000;
+                while (replies.Count < 3)
+                {
+                    int length = CommsInterface.Data.FrameLength(held);
+                    if (length == 0)
+                        held.AddRange(buffer.Take(till.Receive(buffer)));
+                    else
+                    {
+                        replies.Add(new CommsInterface.Data(held.GetRange(0, length).ToArray()).strMessage);
+                        held.RemoveRange(0, length);
+                    }
+                }
+                Assert.Equal("Connection Made", replies[0]);
+                Assert.StartsWith("spGetLookUps|Parity|", replies[1]);
+                Assert.Equal("spAddAutoComplete|OK1", replies[2]);
+
+                till.Shutdown(SocketShutdown.Send);
+                Assert.Equal(0, till.Receive(buffer));
+            }
         }
 
         // M1
