@@ -119,7 +119,9 @@ namespace TCPClientDLL
         {
             try
             {
-                Globals.clientSocket.EndConnect(ar);
+                // Each attempt ends on the socket it was begun on, which a later attempt may have
+                // replaced.
+                ((Socket)ar.AsyncState).EndConnect(ar);
                 // Invoked without a null check; if it is unassigned the throw lands in the catch
                 // and is reported as an error.
                 evConnected();
@@ -178,7 +180,7 @@ namespace TCPClientDLL
                 System.Net.IPAddress ip = System.Net.IPAddress.Parse(serverIP);
                 System.Net.IPEndPoint ipEnd = new System.Net.IPEndPoint(ip, _port);
 
-                Globals.clientSocket.BeginConnect(ipEnd, new AsyncCallback(OnConnect), null);
+                Globals.clientSocket.BeginConnect(ipEnd, new AsyncCallback(OnConnect), Globals.clientSocket);
             }
             catch (Exception ex)
             {
@@ -191,12 +193,14 @@ namespace TCPClientDLL
         {
             try
             {
+                // The socket of the attempt before is closed, so attempts do not pile up.
+                Globals.clientSocket.Close();
                 Globals.clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
                 System.Net.IPAddress ip = System.Net.IPAddress.Parse(ServerIP);
                 System.Net.IPEndPoint ipEnd = new System.Net.IPEndPoint(ip, Port);
 
-                Globals.clientSocket.BeginConnect(ipEnd, new AsyncCallback(OnConnect), null);
+                Globals.clientSocket.BeginConnect(ipEnd, new AsyncCallback(OnConnect), Globals.clientSocket);
             }
             catch (Exception ex)
             {

@@ -13,10 +13,13 @@ namespace TCPClientDLL
         public static delMessageSent evMessageSent;
 
         /// <summary>
-        /// Receives are read into this one static buffer of about 10 MB, and every new receive
-        /// allocates a fresh buffer of the same size.
+        /// Receives are read into this one static buffer of about 10 MB, allocated afresh for each
+        /// connection; the part of a message still to come is read in after the part held.
         /// </summary>
         private static byte[] _byteData = new byte[9999999];
+
+        // the count of bytes held at the start of byteData and not yet handled
+        private static int received;
 
         public static byte[] byteData
         {
@@ -29,6 +32,7 @@ namespace TCPClientDLL
         public static void Init()
         {
             byteData = new byte[9999999];
+            received = 0;
             Trace.WriteLine("Init: " + DateTime.Now.ToString());
 
             SocketError error;
@@ -47,42 +51,50 @@ namespace TCPClientDLL
         {
             try
             {
-                // A message split over several reads or joined with another is not reassembled. A
-                // read of zero bytes means the server closed the connection: receiving stops and the
-                // ping timer reconnects. Each receive ends on the socket it was begun on, which a
-                // later Connect may have replaced.
+                // A read of zero bytes means the server closed the connection: receiving stops and
+                // the ping timer reconnects. Each receive ends on the socket it was begun on, which
+                // a later Connect may have replaced.
                 Socket socket = (Socket)ar.AsyncState;
-                if (socket.EndReceive(ar) == 0)
+                int bytesRead = socket.EndReceive(ar);
+                if (bytesRead == 0)
                 {
                     if (socket == Globals.clientSocket)
                         Globals._cn.MessageState = Connection.enMessageState.Reconnecting;
                     return;
                 }
+                received += bytesRead;
 
-                // Parsing always starts at offset 0 of the buffer, so only one message per receive
-                // is read.
-                Data msgReceived = new Data(byteData);
-                Trace.WriteLine("OnReceive1: " + DateTime.Now.ToString());
-
-                // Accordingly process the message received
-                switch (msgReceived.cmdCommand)
+                // A message may arrive over several reads, or several in one: each whole message
+                // held is parsed from offset 0 of the buffer in turn, and the bytes after it move
+                // up to offset 0.
+                int length;
+                while ((length = Data.FrameLength(byteData, received)) > 0)
                 {
-                    // Login and Logout pass on the user name, Message and List pass on the text;
-                    // Ping, Connected and Null raise nothing.
-                    case Command.Login:
-                    case Command.Logout:
-                        evMessageRecieved(msgReceived.strName);
-                        break;
+                    Data msgReceived = new Data(byteData);
+                    Trace.WriteLine("OnReceive1: " + DateTime.Now.ToString());
 
-                    case Command.Message:
-                    case Command.List:
-                        evMessageRecieved(msgReceived.strMessage);
-                        break;
+                    // Accordingly process the message received
+                    switch (msgReceived.cmdCommand)
+                    {
+                        // Login and Logout pass on the user name, Message and List pass on the
+                        // text; Ping, Connected and Null raise nothing.
+                        case Command.Login:
+                        case Command.Logout:
+                            evMessageRecieved(msgReceived.strName);
+                            break;
+
+                        case Command.Message:
+                        case Command.List:
+                            evMessageRecieved(msgReceived.strMessage);
+                            break;
+                    }
+
+                    received -= length;
+                    Buffer.BlockCopy(byteData, length, byteData, 0, received);
                 }
 
-                byteData = new byte[9999999];
                 Trace.WriteLine("OnReceive2: " + DateTime.Now.ToString());
-                socket.BeginReceive(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(OnReceive), socket);
+                socket.BeginReceive(byteData, received, byteData.Length - received, SocketFlags.None, new AsyncCallback(OnReceive), socket);
             }
             catch (ObjectDisposedException)
             { }

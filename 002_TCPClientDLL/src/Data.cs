@@ -89,6 +89,18 @@ namespace TCPClientDLL
             strMessage = ReadString(data, 4L * sizeof(int) + nameLength + messageLength, listLength);
         }
 
+        // the length of the whole message that the first count bytes of data start with, or 0
+        // while part of it is still to come; a length field below zero counts as zero
+        public static int FrameLength(byte[] data, int count)
+        {
+            if (count < 16)
+                return 0;
+
+            long length = 16L + Math.Max(0, BitConverter.ToInt32(data, 4)) +
+                Math.Max(0, BitConverter.ToInt32(data, 8)) + Math.Max(0, BitConverter.ToInt32(data, 12));
+            return length <= count ? (int)length : 0;
+        }
+
         // reads a string field, or null when the field is empty or lies outside the buffer
         private static string ReadString(byte[] data, long offset, int length)
         {

@@ -386,6 +386,30 @@ namespace Backend.Tests
             Assert.StartsWith("spGetLookUps|Parity|None|Parity|Odd|", server.Ask("spGetLookUps"));
         }
 
+        // C2, against a listener that writes replies joined in one write and split over two
+        [Fact]
+        public void RepliesJoinedOrSplitArriveWhole()
+        {
+            server.Connect();
+            Disconnect();
+            TcpListener listener = new TcpListener(IPAddress.Parse(server.Ip), 0);
+            listener.Start();
+            server.Drain();
+            server.OnUi(() => Globals._cn.Connect(server.Ip, "till1", ((IPEndPoint)listener.LocalEndpoint).Port));
+            using (Socket socket = listener.AcceptSocket())
+            {
+                socket.Receive(new byte[4096]);   // "hi"
+                socket.Send(Packet(CommsInterface.Command.Message, "one").Concat(Packet(CommsInterface.Command.Message, "two")).ToArray());
+                byte[] three = Packet(CommsInterface.Command.Message, "three");
+                socket.Send(three.Take(20).ToArray());
+                Thread.Sleep(300);
+                socket.Send(three.Skip(20).ToArray());
+                Assert.Equal(new[] { "one", "two", "three" }, new[] { server.Expect(""), server.Expect(""), server.Expect("") });
+                ConnectionMade.Close();
+            }
+            listener.Stop();
+        }
+
         // C3, against a listener that only reads
         [Fact]
         public void PingsEachSecondOnlyWhileConnected()
@@ -427,6 +451,10 @@ namespace Backend.Tests
             while (server.Errors.TryTake(out ignored)) { }
             server.StopService();
             ServerFixture.WaitUntil(() => server.Errors.TryTake(out ignored) && ignored == "Connection Lost - Reconnecting", "Reconnecting");
+            // each attempt closes the socket of the one before
+            Socket attempt = Globals.clientSocket;
+            ServerFixture.WaitUntil(() => Globals.clientSocket != attempt, "another attempt", 5);
+            Assert.Throws<ObjectDisposedException>(() => attempt.Available);
             server.StartService();
             server.Expect("Connection Made");
             Assert.StartsWith("spLogin|root|root|1|", server.Ask("spLogin|root|root"));
