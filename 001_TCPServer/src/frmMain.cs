@@ -434,13 +434,15 @@ namespace TCP_Server
                         _tcp.SendMessage(str, _sc);
                         break;
 
+                    // Backup and restore take only the file name, so backups stay in the instance's
+                    // backup folder.
                     case "spBackUp":
-                        DAL.spBackUpDB(msg[1]);
+                        DAL.spBackUpDB(System.IO.Path.GetFileName(msg[1]));
                         _tcp.SendMessage("spBackUp|OK", _sc);
                         break;
 
                     case "spRestoreDB":
-                        DAL.spRestoreDB(msg[1]);
+                        DAL.spRestoreDB(System.IO.Path.GetFileName(msg[1]));
                         _tcp.SendMessage("spRestoreDB|OK", _sc);
                         break;
 

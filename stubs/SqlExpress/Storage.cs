@@ -31,6 +31,7 @@ namespace SqlExpress
         {
             Folder = Path.GetFullPath(folder);
             Directory.CreateDirectory(Folder);
+            Directory.CreateDirectory(Path.Combine(Folder, "Backup"));
             Open("master", true).Dispose();
         }
 
@@ -51,10 +52,11 @@ namespace SqlExpress
             return new Database(this, FileOf(name));
         }
 
-        // the server names files by Windows paths
-        static string LocalPath(string path)
+        // the server names files by Windows paths; a relative one is in the backup folder, as SQL
+        // Server's are
+        string LocalPath(string path)
         {
-            return Path.DirectorySeparatorChar == '/' ? path.Replace('\\', '/') : path;
+            return Path.Combine(Folder, "Backup", Path.DirectorySeparatorChar == '/' ? path.Replace('\\', '/') : path);
         }
 
         public void Backup(string name, string path)

@@ -349,17 +349,20 @@ namespace Backend.Tests
         [Fact]
         public void BackUpAndRestoreDatabase()
         {
-            string path = Path.Combine(Path.GetTempPath(), "EPOS_LITE_" + Unique() + ".bak");
+            string name = "EPOS_LITE_" + Unique() + ".bak", path = Path.Combine(Path.GetTempPath(), name);
             string before = "before " + Unique(), after = "after " + Unique();
             server.Ask("spAddAutoComplete|" + before);
             Assert.Equal("spBackUp|OK", server.Ask("spBackUp|" + path));
+            // only the file name is taken: the backup is in the instance's backup folder
+            string kept = Path.Combine(Environment.GetEnvironmentVariable("SQLEXPRESS_DATA"), "Backup", name);
+            Assert.True(File.Exists(kept) && !File.Exists(path));
             server.Ask("spAddAutoComplete|" + after);
 
             Assert.Equal("spRestoreDB|OK", server.Ask("spRestoreDB|" + path));
             string texts = server.Ask("spGetAutoComplete");
             Assert.Contains("|" + before, texts);
             Assert.DoesNotContain("|" + after, texts);
-            File.Delete(path);
+            File.Delete(kept);
         }
 
         void Disconnect()
