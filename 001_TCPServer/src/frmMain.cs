@@ -42,6 +42,7 @@ namespace TCP_Server
                 ELog.Source = strMyApp; //Set your application name or Source property of your Event Log
 
                 ELog.WriteEntry(strEvent, _type); //Write an entry to the Event Log.
+                ELog.Dispose();
             }
             catch (Exception ex)
             {
@@ -186,6 +187,7 @@ namespace TCP_Server
             catch (Exception ex)
             {
                 Invoke(_delSQLInstallProgress, new object[] { ex.ToString() });
+                btnStartService.Enabled = true;
             }
         }
 
@@ -640,9 +642,9 @@ namespace TCP_Server
         {
             btnStopService_Click(null, null);
             WinAPI.AnimateWindow(this.Handle, 1000, WinAPI.AW_BLEND | WinAPI.AW_HIDE | WinAPI.AW_HOR_NEGATIVE);
+            notifyIcon1.Dispose();
             Process prc = Process.GetCurrentProcess();
             prc.Kill();
-            notifyIcon1.Dispose();
         }
 
         private void frmMain_Resize(object sender, EventArgs e)
