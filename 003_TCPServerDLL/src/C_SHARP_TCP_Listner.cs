@@ -455,7 +455,8 @@ namespace TCPServerDLL
                         // Reads until a whole frame is held; the bytes after it wait for the next
                         // pass.
                         int bytesRead = 1;
-                        while (Data.FrameLength(received) == 0 && bytesRead > 0)
+                        int length;
+                        while ((length = Data.FrameLength(received)) == 0 && bytesRead > 0)
                         {
                             bytesRead = m_client.Receive(buffer, buffer.Length, SocketFlags.None);
                             received.AddRange(new ArraySegment<byte>(buffer, 0, bytesRead));
@@ -465,7 +466,6 @@ namespace TCPServerDLL
                         // ends this reader thread.
                         if (bytesRead > 0)
                         {
-                            int length = Data.FrameLength(received);
                             byte[] frame = received.GetRange(0, length).ToArray();
                             received.RemoveRange(0, length);
                             msgReceived = new Data(frame);
