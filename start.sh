@@ -3,7 +3,7 @@
 # default ~/.sqlexpress, between starts) and then the server program: on the display, or under
 # xvfb-run when there is none. The instance stops when the server program ends.
 cd "$(dirname "$0")"
-bin=001_TCPServer/bin/Debug/net48
+bin=TCPServer/bin/Debug/net48
 export SQLEXPRESS_DATA=${SQLEXPRESS_DATA:-$HOME/.sqlexpress}
 export MONO_IOMAP=all MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$SQLEXPRESS_DATA/registry}
 export NTLM_USER_FILE=${NTLM_USER_FILE:-$SQLEXPRESS_DATA/ntlm_user_file}

@@ -8,7 +8,7 @@ dotnet build Backend.sln
 work=$(mktemp -d)
 export SQLEXPRESS_DATA=$work/data MONO_REGISTRY_PATH=$work/registry MONO_IOMAP=all NTLM_USER_FILE=$work/ntlm
 echo "EPOS:$(id -un):epos" > "$NTLM_USER_FILE"
-mono 001_TCPServer/bin/Debug/net48/sqlexpr.exe "$SQLEXPRESS_DATA" > "$work/instance.log" 2>&1 &
+mono TCPServer/bin/Debug/net48/sqlexpr.exe "$SQLEXPRESS_DATA" > "$work/instance.log" 2>&1 &
 instance=$!
 trap 'kill $instance; rm -rf "$work"' EXIT
 until grep -q "SQLEXPRESS stand-in" "$work/instance.log"; do
