@@ -72,21 +72,21 @@ namespace TCPClientDLL
             cmdCommand = (Command)BitConverter.ToInt32(data, 0);
 
             // next four store the length of the IP string
-            int nameLength = BitConverter.ToInt32(data, 4);
+            int ipLength = BitConverter.ToInt32(data, 4);
 
             // next four store the length of the username
-            int messageLength = BitConverter.ToInt32(data, 8);
+            int nameLength = BitConverter.ToInt32(data, 8);
 
             // next four store the length of the message
-            int listLength = BitConverter.ToInt32(data, 12);
+            int messageLength = BitConverter.ToInt32(data, 12);
 
             // extract the IP string
-            IP = ReadString(data, 4 * sizeof(int), nameLength);
+            IP = ReadString(data, 4 * sizeof(int), ipLength);
 
             // extract the username string
-            strName = ReadString(data, 4L * sizeof(int) + nameLength, messageLength);
+            strName = ReadString(data, 4L * sizeof(int) + ipLength, nameLength);
             // extract the message string
-            strMessage = ReadString(data, 4L * sizeof(int) + nameLength + messageLength, listLength);
+            strMessage = ReadString(data, 4L * sizeof(int) + ipLength + nameLength, messageLength);
         }
 
         // the length of the whole message that the first count bytes of data start with, or 0
