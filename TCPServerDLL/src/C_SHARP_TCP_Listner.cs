@@ -44,9 +44,7 @@ namespace TCPServerDLL
             bool ret = false;
             try
             {
-                ASCIIEncoding encoding = new ASCIIEncoding();
-                IPHostEntry host;
-                host = Dns.GetHostEntry(server);
+                IPHostEntry host = Dns.GetHostEntry(server);
                 // Every address is visited and each one overwrites ip, so the listener binds to
                 // the last address in the host list. The method returns true if at least one
                 // address was found.
@@ -85,8 +83,7 @@ namespace TCPServerDLL
                 globals._comms.evUpdateTextCallback -= new CommsInterface.delUpdateTextCallback(_comms_evUpdateTextCallback);
                 globals._comms.evUpdateTextCallback += new CommsInterface.delUpdateTextCallback(_comms_evUpdateTextCallback);
 
-                string currentHost = null;
-                currentHost = Dns.GetHostName();
+                string currentHost = Dns.GetHostName();
                 evUpdateTextCallback("Using current host:" + currentHost, "INFO", "SERVER", null);
 
                 if (IPAddress(currentHost))
@@ -98,7 +95,6 @@ namespace TCPServerDLL
                         tcpLsn.Stop();
                     }
 
-                    tcpLsn = null;
                     tcpLsn = new TcpListener(new IPAddress(IP), Port);
                     tcpLsn.Start();
                     tcpThd = new Thread(new ThreadStart(WaitingForClient));
@@ -158,7 +154,6 @@ namespace TCPServerDLL
                     th.Abort();
                 }
                 catch { }
-                th = null;
             }
 
             if (threadHolder != null)
@@ -285,30 +280,29 @@ namespace TCPServerDLL
             public Command cmdCommand;
             private string IPAddress(string server)
             {
-                byte[] ipAddresses = null;
-                String zIP = null;
+                byte[] addressBytes = null;
+                String dottedAddress = null;
 
-                IPHostEntry host;
-                host = Dns.GetHostEntry(server);
+                IPHostEntry host = Dns.GetHostEntry(server);
                 // Takes the first IPv4 address, in dotted form; with none, the result is null.
                 foreach (IPAddress address in host.AddressList)
                 {
                     if (address.AddressFamily != AddressFamily.InterNetwork)
                         continue;
 
-                    ipAddresses = address.GetAddressBytes();
+                    addressBytes = address.GetAddressBytes();
 
                     for (int i = 0; i < 4; i++)
                     {
-                        if (zIP == null)
-                            zIP = ipAddresses[i].ToString();
+                        if (dottedAddress == null)
+                            dottedAddress = addressBytes[i].ToString();
                         else
-                            zIP = zIP + "." + ipAddresses[i].ToString();
+                            dottedAddress = dottedAddress + "." + addressBytes[i].ToString();
                     }
                     break;
                 }
 
-                return zIP;
+                return dottedAddress;
             }
             /// <summary>
             /// Builds an outgoing message with no command set yet and the local host's address as
@@ -331,26 +325,26 @@ namespace TCPServerDLL
 
                 int nameLen = BitConverter.ToInt32(data, 8);
                 int msgLen = BitConverter.ToInt32(data, 12);
-                int IP_Len = BitConverter.ToInt32(data, 4);
+                int ipLen = BitConverter.ToInt32(data, 4);
 
                 // Lengths are checked before any decoding. The sum uses long so that three large
                 // int lengths cannot overflow and slip past the bound check.
-                if (IP_Len < 0 || nameLen < 0 || msgLen < 0 ||
-                    16L + IP_Len + nameLen + msgLen > data.Length)
+                if (ipLen < 0 || nameLen < 0 || msgLen < 0 ||
+                    16L + ipLen + nameLen + msgLen > data.Length)
                     throw new ArgumentException("Message length fields exceed the data size");
 
-                if (IP_Len > 0)
-                    IP = Encoding.UTF8.GetString(data, 16, IP_Len);
+                if (ipLen > 0)
+                    IP = Encoding.UTF8.GetString(data, 16, ipLen);
                 else
                     IP = null;
 
                 if (nameLen > 0)
-                    this.strName = Encoding.UTF8.GetString(data, 16 + IP_Len, nameLen);
+                    this.strName = Encoding.UTF8.GetString(data, 16 + ipLen, nameLen);
                 else
                     this.strName = null;
 
                 if (msgLen > 0)
-                    this.strMessage = Encoding.UTF8.GetString(data, 16 + IP_Len + nameLen, msgLen);
+                    this.strMessage = Encoding.UTF8.GetString(data, 16 + ipLen + nameLen, msgLen);
                 else
                     this.strMessage = null;
             }
@@ -511,13 +505,13 @@ namespace TCPServerDLL
                             break;
                         }
                     }
-                    catch (Exception EX)
+                    catch (Exception ex)
                     {
                         // The remote device reset the connection, so the socket is closed and
                         // dropped from the table, and the thread exits. The error code is checked,
                         // since the text differs by platform. The IP is taken from the last decoded
                         // message when there is one.
-                        if (EX is SocketException && ((SocketException)EX).SocketErrorCode == SocketError.ConnectionReset)
+                        if (ex is SocketException && ((SocketException)ex).SocketErrorCode == SocketError.ConnectionReset)
                         {
 
                             try { m_client.Close(); }
@@ -541,9 +535,9 @@ namespace TCPServerDLL
                         {
                             // Stop and ConnectionLost abort reader threads, so the abort exception
                             // is expected and not reported.
-                            if (!EX.Message.ToUpper().Contains("THREAD WAS BEING ABORTED"))
+                            if (!ex.Message.ToUpper().Contains("THREAD WAS BEING ABORTED"))
                             {
-                                evUpdateTextCallback(EX.Message + " at: ReadSocket ", "ERROR", "SERVER", null);
+                                evUpdateTextCallback(ex.Message + " at: ReadSocket ", "ERROR", "SERVER", null);
                             }
                         }
                     }
