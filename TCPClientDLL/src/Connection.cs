@@ -79,7 +79,7 @@ namespace TCPClientDLL
             try
             {
                 if (MessageState == enMessageState.LoggedOn || MessageState == enMessageState.Connected)
-        {
+                {
                     Data msgToSend = new Data();
                     msgToSend.strName = Globals.Username;
                     // A ping carries no message text, so its message length field is written as
@@ -89,15 +89,15 @@ namespace TCPClientDLL
 
                     byte[] byteData = msgToSend.ToByte();
 
-            SocketError error;
-            Globals.clientSocket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, out error, new AsyncCallback(OnSend), null);
+                    SocketError error;
+                    Globals.clientSocket.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, out error, new AsyncCallback(OnSend), null);
 
                     // Only ConnectionReset switches to Reconnecting; other send errors leave the
                     // state as it is.
                     if (error.ToString() == "ConnectionReset")
-            {
+                    {
                         MessageState = enMessageState.Reconnecting;
-            }
+                    }
                 }
                 else if (MessageState == enMessageState.Reconnecting)
                 {

@@ -13,8 +13,8 @@ namespace TCP_Server
 {
     public partial class frmMain : Form
     {
-                private frmSplash _frm = new frmSplash();
-                private delSQLInstallProgress _delSQLInstallProgress;
+        private frmSplash _frm = new frmSplash();
+        private delSQLInstallProgress _delSQLInstallProgress;
         private TCPServer _tcp;
         public delUpdateTextCallback _delUpdateTextCallback;
 
