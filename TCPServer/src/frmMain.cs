@@ -295,7 +295,7 @@ namespace TCP_Server
                             str += "|" + sqlDR["Stock_View"].ToString();
                             str += "|" + sqlDR["Stock_Edit"].ToString();
                             str += "|" + sqlDR["Stock_Delete"].ToString();
-                            str += "|" + sqlDR["Stock_PRint"].ToString();
+                            str += "|" + sqlDR["Stock_Print"].ToString();
                             str += "|" + sqlDR["Stock_Search"].ToString();
                             str += "|" + sqlDR["Stock_Add"].ToString();
                             str += "|" + sqlDR["Sale_Edit"].ToString();
@@ -414,7 +414,6 @@ namespace TCP_Server
                         break;
 
                     case "spAddSale":
-                        str = "spAddSale";
                         DAL.spAddSale(Convert.ToInt64(msg[1]), msg[2], Convert.ToDouble(msg[3]), msg[4], msg[5]);
                         _tcp.SendMessage("spAddSale|OK", _sc);
                         break;
