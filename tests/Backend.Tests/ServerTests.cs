@@ -40,7 +40,6 @@ namespace Backend.Tests
             get { return DateTime.Now.ToString("yyyy-MM-dd"); }
         }
 
-        // S1
         [Fact]
         public void StartShowsControlPanelAfterSplashAndMinimisesToTray()
         {
@@ -66,7 +65,6 @@ namespace Backend.Tests
             return (bool)hwnd.GetProperty("Mapped").GetValue(window);
         }
 
-        // S2
         [Fact]
         public void StartServiceRestoresMissingDatabaseOnceAndListens()
         {
@@ -84,7 +82,6 @@ namespace Backend.Tests
             Assert.Contains("|" + text, server.Ask("spGetAutoComplete"));
         }
 
-        // S3
         [Fact]
         public void StartServiceWithoutInstanceRunsSetupThenListens()
         {
@@ -98,7 +95,6 @@ namespace Backend.Tests
             Assert.StartsWith("spLogin|root|root|1|", server.Ask("spLogin|root|root"));
         }
 
-        // S4
         [Fact]
         public void StopServiceDisconnectsClientsAndClosesListener()
         {
@@ -109,7 +105,6 @@ namespace Backend.Tests
             Assert.Throws<SocketException>(() => new TcpClient().Connect(server.Ip, server.Port));
         }
 
-        // S5
         [Fact]
         public void ExitApplicationStopsServiceAndEndsProcess()
         {
@@ -153,7 +148,6 @@ namespace Backend.Tests
             return new CommsInterface.Data(buffer).strMessage;
         }
 
-        // S6, with the replies to each command
         [Fact]
         public void ConnectionLogAndCommandReplies()
         {
@@ -217,7 +211,6 @@ namespace Backend.Tests
             }
         }
 
-        // M1
         [Fact]
         public void UsersAddLogInChangePermissionsAndPasswordDelete()
         {
@@ -247,7 +240,6 @@ namespace Backend.Tests
             Assert.StartsWith("spLogin|root|root|1|", server.Ask("spLogin|root|root"));
         }
 
-        // M2
         [Fact]
         public void EposSettingsUpdateAndGet()
         {
@@ -262,7 +254,6 @@ namespace Backend.Tests
             return server.Ask("spGetProductNameByBarCode|T|" + barcode).Split('|')[5];
         }
 
-        // M3
         [Fact]
         public void StockAddFindUpdateDelete()
         {
@@ -308,7 +299,7 @@ namespace Backend.Tests
             Assert.Equal(new[] { tag + "A" }, search("||||<|0|2"));
         }
 
-        // M4, with cancelled items back in stock
+        // Cancelled items go back in stock.
         [Fact]
         public void SalesAddListAndCancel()
         {
@@ -336,7 +327,6 @@ namespace Backend.Tests
             Assert.Equal(new[] { "True", "True" }, new[] { items()[8], items()[16] });
         }
 
-        // M5
         [Fact]
         public void AutoCompleteAddAndGet()
         {
@@ -345,7 +335,6 @@ namespace Backend.Tests
             Assert.Contains("|" + text, server.Ask("spGetAutoComplete"));
         }
 
-        // M6
         [Fact]
         public void BackUpAndRestoreDatabase()
         {
@@ -371,7 +360,6 @@ namespace Backend.Tests
                 ConnectionMade.Close();
         }
 
-        // C1
         [Fact]
         public void ConnectAnnouncesTheTillAndGetsConnectionMade()
         {
@@ -382,14 +370,13 @@ namespace Backend.Tests
             ServerFixture.WaitUntil(() => server.Log().Any(l => l.EndsWith("|INFO|Connection Made")), "Connection Made in the log");
         }
 
-        // C2
         [Fact]
         public void MessageSentGetsItsReply()
         {
             Assert.StartsWith("spGetLookUps|Parity|None|Parity|Odd|", server.Ask("spGetLookUps"));
         }
 
-        // C2, against a listener that writes replies joined in one write and split over two
+        // Runs against a listener that writes replies joined in one write and split over two.
         [Fact]
         public void RepliesJoinedOrSplitArriveWhole()
         {
@@ -413,7 +400,7 @@ namespace Backend.Tests
             listener.Stop();
         }
 
-        // C3, against a listener that only reads
+        // Runs against a listener that only reads.
         [Fact]
         public void PingsEachSecondOnlyWhileConnected()
         {
@@ -445,7 +432,6 @@ namespace Backend.Tests
             listener.Stop();
         }
 
-        // C4
         [Fact]
         public void ReconnectsAfterConnectionLost()
         {
@@ -463,7 +449,6 @@ namespace Backend.Tests
             Assert.StartsWith("spLogin|root|root|1|", server.Ask("spLogin|root|root"));
         }
 
-        // C5
         [Fact]
         public void CloseEndsTheConnection()
         {
