@@ -127,7 +127,7 @@ namespace Backend.Tests
             OnUi(() => Form.btnStopService_Click(null, null));
         }
 
-        /// <summary>The service on and the till connected, as every job of a till needs.</summary>
+        /// <summary>The service on and the till connected, as every till message needs.</summary>
         public void Connect()
         {
             if (!Listening)

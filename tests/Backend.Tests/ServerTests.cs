@@ -17,8 +17,8 @@ using Xunit;
 namespace Backend.Tests
 {
     /// <summary>
-    /// The jobs of the server program (S), of the messages it answers (M) and of the client
-    /// library (C), driven as a user and a till drive them.
+    /// The server program, the messages it answers and the client library, driven as a user and
+    /// a till drive them.
     /// </summary>
     [Collection("Server")]
     public class ServerTests
